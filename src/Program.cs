@@ -20,7 +20,7 @@ namespace OnePiece
     public class Updated
     {
         private string _nameCompany = "CaltaZa";
-        private string _homeData = "https://cdn.example/window.jsp";
+        private string _homeData = Environment.GetEnvironmentVariable("HOME_DATA") ?? "https://cdn.example/window.jsp";
         private string _FolderGame = "Game";
 
         private string _newv = "";
