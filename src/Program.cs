@@ -221,9 +221,16 @@ namespace OnePiece
         {
             using (HttpClient cl = new HttpClient())
             {
-                var a = cl.GetAsync(url).Result;
-                a.EnsureSuccessStatusCode();
-                return Task.FromResult(a.Content.ReadAsStringAsync().Result);
+                try
+                {
+                    var a = cl.GetAsync(url).Result;
+                    a.EnsureSuccessStatusCode();
+                    return Task.FromResult(a.Content.ReadAsStringAsync().Result);
+                }
+                catch (Exception)
+                {
+                    return Task.FromResult<string>(null);
+                }
             }
         }
 

@@ -178,5 +178,19 @@ namespace OnePiece.Tests
             Assert.Empty(GameFiles());
             Assert.Equal(0, code);
         }
+
+        [Fact]
+        public void AnUnreachableVersionServerIsReported()
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            var port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            Record("1", false);
+            var (output, code) = Launch("http://127.0.0.1:" + port + "/window.jsp");
+            Assert.Contains("Error, dont check version Game.", output);
+            Assert.Equal("link,1", File.ReadAllText(Info));
+            Assert.Equal(0, code);
+        }
     }
 }
