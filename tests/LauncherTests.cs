@@ -108,17 +108,23 @@ namespace OnePiece.Tests
             return (output.ToString(), int.Parse(line.Substring(line.LastIndexOf('=') + 1)));
         }
 
+        // What an install leaves: the game unzipped and started, the zip gone, the version recorded.
+        private void AssertInstalled(string output, int code, string info)
+        {
+            Assert.Contains("Unzip success, await delete file zip", output);
+            Assert.Contains("stand-in game started", output);
+            Assert.Equal(new[] { "OnePieceOnline.exe" }, GameFiles());
+            Assert.Equal(info, File.ReadAllText(Info));
+            Assert.Equal(0, code);
+        }
+
         [Fact]
         public void InstallsIntoAnEmptyDataFolderAndStartsTheGame()
         {
             var server = new Server(Package());
             var (output, code) = Launch(server.HomeData);
             Assert.Contains("Updated 100.00% (", output);
-            Assert.Contains("Unzip success, await delete file zip", output);
-            Assert.Contains("stand-in game started", output);
-            Assert.Equal(new[] { "OnePieceOnline.exe" }, GameFiles());
-            Assert.Equal(server.HomeData + "," + server.Version, File.ReadAllText(Info));
-            Assert.Equal(0, code);
+            AssertInstalled(output, code, server.HomeData + "," + server.Version);
         }
 
         [Fact]
@@ -128,10 +134,7 @@ namespace OnePiece.Tests
             Record("old", false);
             File.WriteAllText(Path.Combine(GameFolder, "old.txt"), "old");
             var (output, code) = Launch(server.HomeData);
-            Assert.Contains("stand-in game started", output);
-            Assert.Equal(new[] { "OnePieceOnline.exe" }, GameFiles());
-            Assert.Equal("link," + server.Version, File.ReadAllText(Info));
-            Assert.Equal(0, code);
+            AssertInstalled(output, code, "link," + server.Version);
         }
 
         [Fact]
@@ -153,11 +156,7 @@ namespace OnePiece.Tests
             Record(server.Version, false);
             var (output, code) = Launch(server.HomeData);
             Assert.Contains("Game is crash, await updated", output);
-            Assert.Contains("Unzip success, await delete file zip", output);
-            Assert.Contains("stand-in game started", output);
-            Assert.Equal(new[] { "OnePieceOnline.exe" }, GameFiles());
-            Assert.Equal("link," + server.Version, File.ReadAllText(Info));
-            Assert.Equal(0, code);
+            AssertInstalled(output, code, "link," + server.Version);
         }
 
         [Fact]
