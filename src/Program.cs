@@ -69,7 +69,14 @@ namespace OnePiece
             {
                 DeleteAllFileInFolder(_FolderGame);
                 _newv = a;
-                DownloadFileWithProgress(_newv, _FolderGame + "/updated.zip");
+                try
+                {
+                    DownloadFileWithProgress(_newv, _FolderGame + "/updated.zip").GetAwaiter().GetResult();
+                }
+                catch (Exception e)
+                {
+                    Danger("Error when download file: " + e.Message);
+                }
             }
             else
             {
@@ -83,7 +90,7 @@ namespace OnePiece
             else if (size < 1048576) { return (size / 1024) + " KB"; }
             else { return (size / 1024 / 1024) + " MB"; }
         }
-        private async void DownloadFileWithProgress(string url, string destinationPath)
+        private async Task DownloadFileWithProgress(string url, string destinationPath)
         {
             destinationPath = GetLocal() + "/" + destinationPath;
             using (var httpClient = new HttpClient())
@@ -119,7 +126,7 @@ namespace OnePiece
                                     await fileStream.WriteAsync(buffer, 0, read);
                                     _bytesRead += read;
                                     double percentComplete = ((double)_bytesRead / _totalBytes) * 100;
-                                    Info(string.Format("Updated {0:0.00}% ({1} of {2})",percentComplete, CoverMb(_bytesRead), CoverMb(_totalBytes)));
+                                    Info(_totalBytes > 0 ? string.Format("Updated {0:0.00}% ({1} of {2})",percentComplete, CoverMb(_bytesRead), CoverMb(_totalBytes)) : "Updated " + CoverMb(_bytesRead));
                                 }
                             } while (isMoreToRead);
                         }
@@ -146,12 +153,15 @@ namespace OnePiece
             }
             _settimeout = 4000;
             Success("Updated success, await Unzip");
-            Unzip(destinationPath);
+            if (!Unzip(destinationPath))
+            {
+                return;
+            }
             string[] datas = ReadFile("info").Split(',');
             datas[1] = _newv;
             CreateFile("info", datas[0] + "," + datas[1]);
         }
-        private void Unzip(string path)
+        private bool Unzip(string path)
         {
             try
             {
@@ -161,10 +171,12 @@ namespace OnePiece
                 File.Delete(path);
                 Success("Delete file zip success, await reset version");
                 OpenGame();
+                return true;
             }
             catch (Exception ex)
             {
                 Danger("Error when unzip file: " + ex.Message);
+                return false;
             }
         }
 

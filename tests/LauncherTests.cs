@@ -27,18 +27,20 @@ namespace OnePiece.Tests
             Directory.Delete(_data, true);
         }
 
-        // Answers window.jsp with the package's URL and any other path with the package, announcing `length` bytes.
+        // Answers window.jsp with the package's URL (Version) and any other path with the package, announcing `length` bytes
+        // and pausing `pause` ms after its first half.
         private sealed class Server
         {
             private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
             public readonly string Url;
-            public string Version => Url + "package.zip";
+            public string Version;
             public string HomeData => Url + "window.jsp";
 
-            public Server(byte[] package, long length = -1)
+            public Server(byte[] package, long length = -1, int pause = 0)
             {
                 _listener.Start();
                 Url = "http://127.0.0.1:" + ((IPEndPoint)_listener.LocalEndpoint).Port + "/";
+                Version = Url + "package.zip";
                 Task.Run(async () =>
                 {
                     while (true)
@@ -51,7 +53,9 @@ namespace OnePiece.Tests
                         while (reader.ReadLine() is { Length: > 0 }) { }
                         var head = "HTTP/1.1 200 OK\r\nContent-Length: " + (version || length < 0 ? body.Length : length) + "\r\nConnection: close\r\n\r\n";
                         stream.Write(Encoding.ASCII.GetBytes(head));
-                        stream.Write(body);
+                        stream.Write(body, 0, body.Length / 2);
+                        Thread.Sleep(version ? 0 : pause);
+                        stream.Write(body, body.Length / 2, body.Length - body.Length / 2);
                     }
                 });
             }
@@ -119,10 +123,10 @@ namespace OnePiece.Tests
         }
 
         [Fact]
-        public void InstallsIntoAnEmptyDataFolderAndStartsTheGame()
+        public void InstallsIntoAnEmptyDataFolderAndStartsTheGameEvenWhenAKeyIsPressedDuringTheDownload()
         {
-            var server = new Server(Package());
-            var (output, code) = Launch(server.HomeData);
+            var server = new Server(Package(), pause: 2000);
+            var (output, code) = Launch(server.HomeData, "% (");
             Assert.Contains("Updated 100.00% (", output);
             AssertInstalled(output, code, server.HomeData + "," + server.Version);
         }
@@ -165,6 +169,7 @@ namespace OnePiece.Tests
             var server = new Server(Encoding.UTF8.GetBytes("not a zip"));
             var (output, code) = Launch(server.HomeData, "Error when unzip file: ");
             Assert.Contains("Error when unzip file: ", output);
+            Assert.Equal(server.HomeData + ", ver", File.ReadAllText(Info));
             Assert.Equal(0, code);
         }
 
@@ -179,7 +184,7 @@ namespace OnePiece.Tests
         }
 
         [Fact]
-        public void AnUnreachableVersionServerIsReported()
+        public void AnUnreachableVersionOrPackageServerIsReported()
         {
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
@@ -188,6 +193,12 @@ namespace OnePiece.Tests
             Record("1", false);
             var (output, code) = Launch("http://127.0.0.1:" + port + "/window.jsp");
             Assert.Contains("Error, dont check version Game.", output);
+            Assert.Equal("link,1", File.ReadAllText(Info));
+            Assert.Equal(0, code);
+
+            var server = new Server(Package()) { Version = "http://127.0.0.1:" + port + "/package.zip" };
+            (output, code) = Launch(server.HomeData, "Error when download file: ");
+            Assert.Contains("Error when download file: ", output);
             Assert.Equal("link,1", File.ReadAllText(Info));
             Assert.Equal(0, code);
         }
