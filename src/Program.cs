@@ -23,7 +23,7 @@ namespace OnePiece
         private string _homeData = Environment.GetEnvironmentVariable("HOME_DATA") ?? "https://cdn.example/window.jsp";
         private string _FolderGame = "Game";
 
-        private string _newv = "";
+        private string _newVersion = "";
         private int _settimeout;
         private string Random(int t)
         {
@@ -45,11 +45,11 @@ namespace OnePiece
             }
             if (!CheckFile("info"))
             {
-                CFirst();
+                CreateFirstInfo();
             }
             if (ReadFile("info").Split(',').Length < 2)
             {
-                CFirst();
+                CreateFirstInfo();
             }
             Main();
         }
@@ -59,19 +59,19 @@ namespace OnePiece
             string link = datas[0];
             string ver = datas[1];
             link = _homeData + "?v=" + Random(10);
-            string a = await GetContent(link);
-            if (a == null)
+            string version = await GetContent(link);
+            if (version == null)
             {
                 Danger("Error, dont check version Game.");
                 return;
             }
-            if (a != ver)
+            if (version != ver)
             {
                 DeleteAllFileInFolder(_FolderGame);
-                _newv = a;
+                _newVersion = version;
                 try
                 {
-                    DownloadFileWithProgress(_newv, _FolderGame + "/updated.zip").GetAwaiter().GetResult();
+                    DownloadFileWithProgress(_newVersion, _FolderGame + "/updated.zip").GetAwaiter().GetResult();
                 }
                 catch (Exception e)
                 {
@@ -84,7 +84,7 @@ namespace OnePiece
             }
             PressKey();
         }
-        private string CoverMb(long size)
+        private string FormatSize(long size)
         {
             if (size < 1024) { return size + " B"; }
             else if (size < 1048576) { return (size / 1024) + " KB"; }
@@ -107,7 +107,7 @@ namespace OnePiece
                             var _fs = new DriveInfo(Path.GetPathRoot(destinationPath)).AvailableFreeSpace;
                             if (_totalBytes > _fs)
                             {
-                                Danger("Can not download, you need free space: " + CoverMb(_totalBytes - _fs)); return;
+                                Danger("Can not download, you need free space: " + FormatSize(_totalBytes - _fs)); return;
                             }
                         }
                         var buffer = new byte[8192];
@@ -126,7 +126,7 @@ namespace OnePiece
                                     await fileStream.WriteAsync(buffer, 0, read);
                                     _bytesRead += read;
                                     double percentComplete = ((double)_bytesRead / _totalBytes) * 100;
-                                    Info(_totalBytes > 0 ? string.Format("Updated {0:0.00}% ({1} of {2})",percentComplete, CoverMb(_bytesRead), CoverMb(_totalBytes)) : "Updated " + CoverMb(_bytesRead));
+                                    Info(_totalBytes > 0 ? string.Format("Updated {0:0.00}% ({1} of {2})",percentComplete, FormatSize(_bytesRead), FormatSize(_totalBytes)) : "Updated " + FormatSize(_bytesRead));
                                 }
                             } while (isMoreToRead);
                         }
@@ -158,7 +158,7 @@ namespace OnePiece
                 return;
             }
             string[] datas = ReadFile("info").Split(',');
-            datas[1] = _newv;
+            datas[1] = _newVersion;
             CreateFile("info", datas[0] + "," + datas[1]);
         }
         private bool Unzip(string path)
@@ -235,9 +235,9 @@ namespace OnePiece
             {
                 try
                 {
-                    var a = cl.GetAsync(url).Result;
-                    a.EnsureSuccessStatusCode();
-                    return Task.FromResult(a.Content.ReadAsStringAsync().Result);
+                    var response = cl.GetAsync(url).Result;
+                    response.EnsureSuccessStatusCode();
+                    return Task.FromResult(response.Content.ReadAsStringAsync().Result);
                 }
                 catch (Exception)
                 {
@@ -255,7 +255,7 @@ namespace OnePiece
             }
             return p;
         }
-        private void CFirst()
+        private void CreateFirstInfo()
         {
             CreateFile("info", _homeData + ", ver");
         }
