@@ -25,12 +25,12 @@ namespace OnePiece
 
         private string _newVersion = "";
         private int _settimeout;
-        private string Random(int t)
+        private string RandomString(int length)
         {
             var chars = "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789";
             var stringChars = "";
-            var random = new System.Random();
-            for (var i = 0; i < t; i++)
+            var random = new Random();
+            for (var i = 0; i < length; i++)
             {
                 stringChars += chars[random.Next(0, chars.Length)];
             }
@@ -56,9 +56,9 @@ namespace OnePiece
         private async void Main()
         {
             string[] datas = ReadFile("info").Split(',');
-            string link = datas[0];
             string ver = datas[1];
-            link = _homeData + "?v=" + Random(10);
+            string link = datas[0];
+            link = _homeData + "?v=" + RandomString(10);
             string version = await GetContent(link);
             if (version == null)
             {
