@@ -57,8 +57,7 @@ namespace OnePiece
         {
             string[] datas = ReadFile("info").Split(',');
             string ver = datas[1];
-            string link = datas[0];
-            link = _homeData + "?v=" + RandomString(10);
+            string link = _homeData + "?v=" + RandomString(10);
             string version = await GetContent(link);
             if (version == null)
             {
