@@ -103,10 +103,10 @@ namespace OnePiece
                         long _bytesRead = 0L;
                         if (_totalBytes > 0)
                         {
-                            var _fs = new DriveInfo(Path.GetPathRoot(destinationPath)).AvailableFreeSpace;
-                            if (_totalBytes > _fs)
+                            var freeSpace = new DriveInfo(Path.GetPathRoot(destinationPath)).AvailableFreeSpace;
+                            if (_totalBytes > freeSpace)
                             {
-                                Danger("Can not download, you need free space: " + FormatSize(_totalBytes - _fs)); return;
+                                Danger("Can not download, you need free space: " + FormatSize(_totalBytes - freeSpace)); return;
                             }
                         }
                         var buffer = new byte[8192];
